@@ -5,12 +5,12 @@ using Plugin.Device.VirtualIndustrialRobot.ViewModels;
 using Plugin.Device.VirtualIndustrialRobot.Views;
 using Prism.Ioc;
 using Prism.Modularity;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Plugin.SDK;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Plugin.SDK.Robot;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.Equipment.Operation;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK;
+using SDM.Plugin.SDK.Registration;
+using SDM.Plugin.SDK.Robot;
+using SDM.UI.Foundation.Localization;
+using SDM.Equipment.Operation;
 
 namespace Plugin.Device.VirtualIndustrialRobot;
 

@@ -1,6 +1,6 @@
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Plugin.SDK;
-using BRAVANIA.Plugin.SDK.Robot;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK;
+using SDM.Plugin.SDK.Robot;
 using Plugin.Device.VirtualIndustrialRobot.Services;
 
 namespace Plugin.Device.VirtualIndustrialRobot;

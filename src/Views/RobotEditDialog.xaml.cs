@@ -1,6 +1,6 @@
 using System.Windows;
 using Plugin.Device.VirtualIndustrialRobot.ViewModels;
-using BRAVANIA.UI.Foundation;
+using SDM.UI.Foundation;
 
 namespace Plugin.Device.VirtualIndustrialRobot.Views;
 

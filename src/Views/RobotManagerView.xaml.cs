@@ -1,7 +1,8 @@
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Media;
 using Plugin.Device.VirtualIndustrialRobot.ViewModels;
-using BRAVANIA.UI.Foundation;
+using SDM.UI.Foundation;
 
 namespace Plugin.Device.VirtualIndustrialRobot.Views;
 
@@ -60,5 +61,13 @@ public partial class RobotManagerView : ThemedUserControl
             Owner = Window.GetWindow(this)
         };
         dialog.ShowDialog();
+    }
+
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        // Text runs and other content elements are not visuals, so their parent is the logical one.
+        while (current is not null and not T)
+            current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
+        return current as T;
     }
 }
