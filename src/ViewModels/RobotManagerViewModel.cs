@@ -277,6 +277,13 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
             () => SelectedPoint != null && IsConnected && _robotService != null && HasTeachableAxisValues);
         SavePointsCommand = new RelayCommand(_ => SavePoints(), _ => SelectedRobot != null);
         RefreshCommand = new RelayCommand(_ => LoadRobots());
+        // The async commands ask CanExecute again only when notified, so every change of the
+        // panel's state notifies them.
+        PropertyChanged += (_, _) =>
+        {
+            foreach (var command in new[] { ConnectCommand, DisconnectCommand, MoveToSelectedCommand, MoveLCommand, GoHomeCommand, PickCommand, PlaceCommand, TeachCurrentCommand })
+                ((AsyncRelayCommand)command).NotifyCanExecuteChanged();
+        };
 
         // Loading in the constructor selects the first robot, which fills the connection fields
         // and points before the view binds.
