@@ -5,7 +5,8 @@ using SDM.UI.Foundation.Mvvm;
 namespace Plugin.Device.VirtualIndustrialRobot.ViewModels;
 
 /// <summary>
-/// Only Brand, Model and IsConnected raise change notifications; RobotName is fixed per item.
+/// Only Brand, Model, IsConnected and ModelSummary raise change notifications; RobotName is fixed
+/// per item.
 /// </summary>
 public sealed class RobotItemViewModel : ObservableObject
 {
@@ -25,13 +26,21 @@ public sealed class RobotItemViewModel : ObservableObject
     public string Brand
     {
         get => _brand;
-        set => SetProperty(ref _brand, value);
+        set
+        {
+            if (SetProperty(ref _brand, value))
+                OnPropertyChanged(nameof(ModelSummary));
+        }
     }
 
     public string Model
     {
         get => _model;
-        set => SetProperty(ref _model, value);
+        set
+        {
+            if (SetProperty(ref _model, value))
+                OnPropertyChanged(nameof(ModelSummary));
+        }
     }
 
     public bool IsConnected

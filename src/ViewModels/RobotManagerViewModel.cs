@@ -43,6 +43,7 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
     private bool _isEmergencyStopped;
     private bool _gripperClosed;
     private RobotExecutionMode _selectedMode = RobotExecutionMode.Native;
+    private RobotExecutionMode _connectedMode;
     private string _host = "127.0.0.1";
     private int _port = 15070;
     private int _speedPercent = 50;
@@ -415,7 +416,8 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
     private async Task ConnectAsync()
     {
         if (SelectedRobot == null || _robotService == null) return;
-        var name = SelectedRobot.RobotName;
+        var robot = SelectedRobot;
+        var name = robot.RobotName;
         // The mode is captured before the await. If the user changes SelectedMode while
         // connecting, polling still starts with the mode actually used for the connection.
         var mode = SelectedMode;
@@ -425,9 +427,13 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
             mode).ConfigureAwait(true);
         if (result.Success)
         {
-            IsConnected = true;
-            SelectedRobot.IsConnected = true;
+            robot.IsConnected = true;
             StatusText = $"{name} 已连接";
+            // A robot selected while connecting keeps the panel's reset state; only the robot
+            // that was connected is marked.
+            if (!ReferenceEquals(robot, SelectedRobot)) return;
+            IsConnected = true;
+            _connectedMode = mode;
             StartPolling(name, mode);
         }
         else
@@ -445,9 +451,8 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
         StopPolling();
         if (SelectedRobot != null && _robotService != null)
         {
-            // Disconnects with the current SelectedMode, which may differ from the mode used to
-            // connect if the user changed it since.
-            await _robotService.DisconnectAsync(SelectedRobot.RobotName, SelectedMode).ConfigureAwait(true);
+            // Disconnects with the mode used to connect, even if the user changed SelectedMode since.
+            await _robotService.DisconnectAsync(SelectedRobot.RobotName, _connectedMode).ConfigureAwait(true);
             SelectedRobot.IsConnected = false;
             StatusText = $"{SelectedRobot.RobotName} 已断开";
         }
@@ -706,10 +711,9 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
                     // successful connect.
                     var snapshot = await _robotService.GetStatusAsync(robotName, mode, ct).ConfigureAwait(false);
                     // Snapshots are marshalled back with BeginInvoke because ApplyStatus raises
-                    // property changes bound to the view. A snapshot already queued may still be
-                    // applied after StopPolling, so a stale status can briefly overwrite the
-                    // fields that ResetStatusFields just cleared.
-                    _dispatcher.BeginInvoke(() => ApplyStatus(snapshot));
+                    // property changes bound to the view. A snapshot still queued when StopPolling
+                    // runs is dropped, so it cannot overwrite the fields ResetStatusFields cleared.
+                    _dispatcher.BeginInvoke(() => { if (!ct.IsCancellationRequested) ApplyStatus(snapshot); });
                     // Waits at least PollIntervalMs (200 ms) between requests. The request time
                     // itself comes on top, so the real period is longer than 200 ms.
                     await Task.Delay(PollIntervalMs, ct).ConfigureAwait(false);
@@ -750,6 +754,8 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
             && snapshot.JointsDeg.Count == expectedJointCount
             ? [.. snapshot.JointsDeg]
             : [];
+        // The joint values raise no change notification of their own.
+        ((AsyncRelayCommand)TeachCurrentCommand).NotifyCanExecuteChanged();
     }
 
     private void ResetStatusFields()
