@@ -56,28 +56,28 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
     private string _statusText = "就绪";
 
     /// <summary>
-    /// [<Function>] 已加载机器人列表。
+    /// 已加载机器人列表。
     /// </summary>
     public ObservableCollection<RobotItemViewModel> Robots { get; }
 
     /// <summary>
-    /// [<Function>] 可选机器人型号。
+    /// 可选机器人型号。
     /// </summary>
     public ObservableCollection<RobotModelOptionViewModel> Models { get; }
 
     /// <summary>
-    /// [<Function>] 已声明点位命名项集合（仅元数据）。
+    /// 已声明点位命名项集合（仅元数据）。
     /// </summary>
     public ObservableCollection<RobotPointNameItemViewModel> Points { get; }
 
     /// <summary>
-    /// [<Function>] 可用的执行模式集合。
+    /// 可用的执行模式集合。
     /// </summary>
     public IReadOnlyList<RobotExecutionMode> Modes { get; } =
         [RobotExecutionMode.Native, RobotExecutionMode.Simulation, RobotExecutionMode.Mock];
 
     /// <summary>
-    /// [<Function>] 当前选中的机器人。
+    /// 当前选中的机器人。
     /// </summary>
     public RobotItemViewModel? SelectedRobot
     {
@@ -90,7 +90,7 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// [<Function>] 当前选中的型号。
+    /// 当前选中的型号。
     /// </summary>
     public RobotModelOptionViewModel? SelectedModel
     {
@@ -103,7 +103,7 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// [<Function>] 当前选中的点位。
+    /// 当前选中的点位。
     /// </summary>
     public RobotPointNameItemViewModel? SelectedPoint
     {
@@ -138,7 +138,7 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// [<Function>] 新建机器人时输入的名称。
+    /// 新建机器人时输入的名称。
     /// </summary>
     public string NewRobotName
     {
@@ -147,7 +147,7 @@ public sealed class RobotManagerViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// [<Function>] 添加点位时输入的名称。
+    /// 添加点位时输入的名称。
     /// </summary>
     public string NewPointName
     {
