@@ -144,10 +144,9 @@ internal sealed class VirtualIndustrialRobotRuntimeParticipant : IBravaniaRuntim
         IRobotConnectionProfile profiles,
         CancellationToken ct)
     {
-        var activeNames = _configuration.ActiveNames;
         // A failed result or exception for one robot is logged and the next robot is tried. Only
         // cancellation escapes, and that triggers the rollback in StartAsync.
-        foreach (var name in activeNames)
+        foreach (var name in _configuration.ActiveNames)
         {
             ct.ThrowIfCancellationRequested();
             try

@@ -61,12 +61,10 @@ public static class UnavailableVendorRobotFactory
     {
         foreach (var stub in Stubs)
         {
-            // Copied into locals so each factory lambda captures its own entry's values.
-            var (brand, model, integrationTodo) = stub;
             services.AddSingleton<IRobotDriverFactory>(ctx => new Instance(
-                brand,
-                model,
-                integrationTodo,
+                stub.Brand,
+                stub.Model,
+                stub.IntegrationTodo,
                 logger: ctx.GetService<ILogService>()));
         }
     }
